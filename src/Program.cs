@@ -118,6 +118,8 @@ namespace GarbeLia.QWeather
             locationPill = new Label();
             locationPill.Text = "🔭 qweather.sovereign.local · 360° Zenith & Nadir · 720 Half-Hour Frames · Node N59";
             locationPill.AutoEllipsis = true;
+            // The label shows "&" and addresses as they are, not as mnemonic markers.
+            locationPill.UseMnemonic = false;
             locationPill.TextAlign = ContentAlignment.MiddleLeft;
             locationPill.BackColor = System.Drawing.Color.FromArgb(0x0D, 0x16, 0x2C);
             locationPill.ForeColor = System.Drawing.Color.FromArgb(186, 230, 253);
