@@ -263,9 +263,9 @@ namespace GarbeLia.QWeather
 
                 core.PermissionRequested += (s, e) =>
                 {
-                    // Only geolocation is granted automatically; any other permission kind keeps
-                    // its default handling.
-                    if (e.PermissionKind == CoreWebView2PermissionKind.Geolocation)
+                    // Only geolocation for the bundled page is granted automatically; other sites
+                    // and any other permission kind keep the default handling, which asks the user.
+                    if (e.PermissionKind == CoreWebView2PermissionKind.Geolocation && e.Uri.StartsWith("https://qweather.sovereign.local/", StringComparison.OrdinalIgnoreCase))
                     {
                         e.State = CoreWebView2PermissionState.Allow;
                     }

@@ -1,3 +1,4 @@
+using Microsoft.Web.WebView2.Core;
 using Xunit;
 
 namespace GarbeLia.QWeather.Tests
@@ -18,7 +19,7 @@ namespace GarbeLia.QWeather.Tests
         }
 
         [Fact]
-        public void GeolocationRequest_IsAllowed_AndAnswersPositionUnavailable()
+        public void GeolocationRequest_IsAllowedForTheBundledPageOnly()
         {
             const string page = "<title>QWeather</title><div id=root>asking</div><script>" +
                 "navigator.geolocation.getCurrentPosition(function () {}, function (error) { document.getElementById('root').textContent = 'code ' + error.code; });</script>";
@@ -27,6 +28,12 @@ namespace GarbeLia.QWeather.Tests
                 string root = null;
                 Window.Pump(() => (root = w.Core.ExecuteScriptAsync("document.getElementById('root').textContent").Result) != "\"asking\"");
                 Assert.Equal("\"code 2\"", root);
+
+                // The same page on another site keeps the default handling, which the stand-in denies.
+                w.Core.SetVirtualHostNameToFolderMapping("other.example", Bootstrap.WebRootDir, CoreWebView2HostResourceAccessKind.Allow);
+                Assert.True(w.Navigates(() => w.Core.Navigate("https://other.example/index.html")));
+                Window.Pump(() => (root = w.Core.ExecuteScriptAsync("document.getElementById('root').textContent").Result) != "\"asking\"");
+                Assert.Equal("\"code 1\"", root);
             });
         }
     }

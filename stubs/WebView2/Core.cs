@@ -71,6 +71,7 @@ namespace Microsoft.Web.WebView2.Core
     public class CoreWebView2PermissionRequestedEventArgs : EventArgs
     {
         public CoreWebView2PermissionKind PermissionKind { get; internal set; }
+        public string Uri { get; internal set; }
         public CoreWebView2PermissionState State { get; set; }
     }
 
@@ -180,13 +181,13 @@ namespace Microsoft.Web.WebView2.Core
 
         /// <summary>
         /// There is no position device here, so an allowed request answers code 2 (position
-        /// unavailable) and any other answers code 1 (permission denied).
+        /// unavailable) and any other answers code 1 (permission denied): no user is asked here.
         /// </summary>
-        internal void OnPositionRequest(Engine engine, JsValue answer)
+        internal void OnPositionRequest(Engine engine, string uri, JsValue answer)
         {
             ui.Post(_ =>
             {
-                var args = new CoreWebView2PermissionRequestedEventArgs { PermissionKind = CoreWebView2PermissionKind.Geolocation, State = CoreWebView2PermissionState.Default };
+                var args = new CoreWebView2PermissionRequestedEventArgs { PermissionKind = CoreWebView2PermissionKind.Geolocation, Uri = uri, State = CoreWebView2PermissionState.Default };
                 PermissionRequested?.Invoke(this, args);
                 engine.Invoke(answer, args.State == CoreWebView2PermissionState.Allow ? 2 : 1);
                 view.Invalidate();
@@ -219,7 +220,7 @@ namespace Microsoft.Web.WebView2.Core
             if (engine.GetValue("__open").IsUndefined())
             {
                 engine.SetValue("__open", new Action<string>(url => core.OnWindowOpen(new Uri(new Uri(document.Url), url).AbsoluteUri)));
-                engine.SetValue("__position", new Action<JsValue>(answer => core.OnPositionRequest(engine, answer)));
+                engine.SetValue("__position", new Action<JsValue>(answer => core.OnPositionRequest(engine, document.Url, answer)));
                 engine.Execute(
                     "Object.defineProperty(window, 'open', { value: function (url) { __open(String(url)); return null; }, configurable: true, writable: true });" +
                     "Object.defineProperty(window, 'navigator', { value: { geolocation: { getCurrentPosition: function (success, error) {" +
