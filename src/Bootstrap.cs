@@ -66,13 +66,14 @@ namespace GarbeLia.QWeather
 
             if (args != null)
             {
-                // The last non-blank argument that is not the flag becomes initialUri.
+                // The last non-blank argument that is neither the flag nor its screenshot path
+                // becomes initialUri.
                 for (int i = 0; i < args.Length; i++)
                 {
                     if (string.Equals(args[i], "--self-test", StringComparison.OrdinalIgnoreCase))
                     {
                         selfTest = true;
-                        if (i + 1 < args.Length) selfTestShot = args[i + 1];
+                        if (i + 1 < args.Length) selfTestShot = args[++i];
                     }
                     else if (!string.IsNullOrWhiteSpace(args[i])) initialUri = args[i];
                 }
