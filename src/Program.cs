@@ -248,9 +248,8 @@ namespace GarbeLia.QWeather
             LayoutTopBar();
             try
             {
-                var dataDir = Bootstrap.DataDir;
                 var options = new CoreWebView2EnvironmentOptions("--autoplay-policy=no-user-gesture-required");
-                var env = await CoreWebView2Environment.CreateAsync(null, dataDir, options);
+                var env = await CoreWebView2Environment.CreateAsync(null, Bootstrap.DataDir, options);
                 await webView.EnsureCoreWebView2Async(env);
                 var core = webView.CoreWebView2;
                 core.Settings.IsScriptEnabled = true;
