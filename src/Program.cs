@@ -162,7 +162,7 @@ namespace GarbeLia.QWeather
             // null and every navigation or reload request is silently ignored.
             this.Shown += async delegate { await this.InitWebViewAsync(); };
 
-            this.KeyDown += new KeyEventHandler(this.OnKeyDownHandler);
+            this.KeyDown += this.OnKeyDownHandler;
             this.FormClosing += delegate { shuttingDown = true; };
 
             // Self-test runs skip the pipe listener, so a test instance neither takes the pipe
@@ -427,7 +427,7 @@ namespace GarbeLia.QWeather
         /// </summary>
         private void StartIpcServer()
         {
-            Thread ipcThread = new Thread(new ThreadStart(() =>
+            Thread ipcThread = new Thread(() =>
             {
                 while (!shuttingDown)
                 {
@@ -462,7 +462,7 @@ namespace GarbeLia.QWeather
                     }
                     catch { Thread.Sleep(300); }
                 }
-            }));
+            });
             // As a background thread it is stopped at process exit even while blocked in
             // WaitForConnection, which the shuttingDown flag alone cannot interrupt.
             ipcThread.IsBackground = true;
